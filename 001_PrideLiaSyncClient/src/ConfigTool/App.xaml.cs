@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PrideLia.Sync.Client.ConfigTool;
+
+public partial class App : Application
+{
+}

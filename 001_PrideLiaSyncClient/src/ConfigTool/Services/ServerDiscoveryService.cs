@@ -1,0 +1,21 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json.Serialization;
+using PrideLia.Sync.Client.ConfigTool.Models;
+
+namespace PrideLia.Sync.Client.ConfigTool.Services;
+
+/// <summary>
+/// Holds the fixed default server address; the access-token clear below has an empty body, so
+/// calling it changes no state.
+/// </summary>
+public class ServerDiscoveryService
+{
+    private const string _defaultServerUrl = "https://datasync-portal.example/";
+    public string DefaultServerUrl => _defaultServerUrl;
+
+    public void ClearAccessToken()
+    {
+        
+    }
+}
