@@ -61,7 +61,8 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (string tenant, HttpRequest req
     switch (form["grant_type"].ToString())
     {
         case "device_code":
-            if (!deviceCodes.TryGetValue(form["device_code"].ToString(), out var code))
+            var deviceCode = form["device_code"].ToString();
+            if (!deviceCodes.TryGetValue(deviceCode, out var code))
             {
                 return Error("expired_token", "The device code is unknown or has been used.");
             }
@@ -69,7 +70,7 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (string tenant, HttpRequest req
             {
                 return Error("authorization_pending", "The user has not yet approved the code.");
             }
-            deviceCodes.TryRemove(form["device_code"].ToString(), out _);
+            deviceCodes.TryRemove(deviceCode, out _);
             return Issue(code.Tenant, code.ClientId, scope);
 
         case "refresh_token":

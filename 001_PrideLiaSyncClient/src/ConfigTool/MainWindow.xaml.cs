@@ -32,7 +32,9 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         // The service's own appsettings.json, else the one beside this tool.
-        _settingsPath = Path.Combine(_serviceManager.GetServicePath() ?? AppContext.BaseDirectory, "appsettings.json");
+        var servicePath = _serviceManager.GetServicePath();
+        ServicePathText.Text = servicePath ?? "(not installed)";
+        _settingsPath = Path.Combine(servicePath ?? AppContext.BaseDirectory, "appsettings.json");
 
         RefreshServiceStatus();
         LoadSettings();
@@ -41,7 +43,6 @@ public partial class MainWindow : Window
     private void RefreshServiceStatus()
     {
         ServiceStatusText.Text = _serviceManager.GetServiceStatus().StatusText;
-        ServicePathText.Text = _serviceManager.GetServicePath() ?? "(not installed)";
     }
 
     private async Task RunServiceCommandAsync(Func<Task<(bool Success, string Message)>> command)
