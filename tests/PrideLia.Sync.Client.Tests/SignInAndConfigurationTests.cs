@@ -22,14 +22,14 @@ public class SignInAndConfigurationTests : IDisposable
 
     public SignInAndConfigurationTests()
     {
-        File.Delete(TokenCacheConfiguration.CacheFilePath);
+        if (File.Exists(TokenCacheConfiguration.CacheFilePath)) File.Delete(TokenCacheConfiguration.CacheFilePath);
         Console.SetOut(TextWriter.Synchronized(_console));
     }
 
     public void Dispose()
     {
         Console.SetOut(_originalConsole);
-        File.Delete(TokenCacheConfiguration.CacheFilePath);
+        if (File.Exists(TokenCacheConfiguration.CacheFilePath)) File.Delete(TokenCacheConfiguration.CacheFilePath);
     }
 
     private IHost CreateHost(string syncServer, params string[] settings) => Program.CreateHost(
