@@ -50,9 +50,9 @@ public static class TokenCacheConfiguration
                 PropagationFlags.None,
                 AccessControlType.Allow));
 
-            // Also grant Users read/write access
+            // Also grant the current user read/write access
             security.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                WindowsIdentity.GetCurrent().User!,
                 FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
@@ -80,7 +80,7 @@ public static class TokenCacheConfiguration
                     AccessControlType.Allow));
 
                 fileSecurity.AddAccessRule(new FileSystemAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                    WindowsIdentity.GetCurrent().User!,
                     FileSystemRights.Modify,
                     AccessControlType.Allow));
 

@@ -62,16 +62,16 @@ public class ClientConfigurationService
     /// Gets the encryption key bytes from cached configuration.
     /// </summary>
     public byte[] DecryptionKey =>
-        !string.IsNullOrEmpty(_cachedConfig?.DecryptionKeyBase64)
-            ? Convert.FromBase64String(_cachedConfig.DecryptionKeyBase64)
+        _cachedConfig?.DecryptionKeyBase64 is { Length: > 0 } value
+            ? Convert.FromBase64String(value)
             : [];
 
     /// <summary>
     /// Gets the encryption IV bytes from cached configuration.
     /// </summary>
     public byte[] DecryptionIV =>
-        !string.IsNullOrEmpty(_cachedConfig?.DecryptionIVBase64)
-            ? Convert.FromBase64String(_cachedConfig.DecryptionIVBase64)
+        _cachedConfig?.DecryptionIVBase64 is { Length: > 0 } value
+            ? Convert.FromBase64String(value)
             : [];
 
     /// <summary>

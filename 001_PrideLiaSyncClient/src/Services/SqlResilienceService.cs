@@ -307,9 +307,14 @@ public class SqlResilienceService
     /// <returns>A task representing the asynchronous operation</returns>
     public async Task BulkCopyWithRetryAsync(SqlBulkCopy bulkCopy, IDataReader dataReader, CancellationToken ct = default)
     {
+        // The reader is forward-only, so its rows are read once here and every attempt copies
+        // all of them from the first row.
+        var rows = new DataTable();
+        rows.Load(dataReader);
+
         await _pipeline.ExecuteAsync(async token =>
         {
-            await bulkCopy.WriteToServerAsync(dataReader, token);
+            await bulkCopy.WriteToServerAsync(rows, token);
         }, ct);
     }
 }

@@ -264,14 +264,13 @@ public class ServiceManagerService
                     }
                     else
                     {
-                        // For an unquoted path, anything after the first space is taken to be
-                        // arguments, so an unquoted path with spaces is cut short: C:\A B\x.exe
-                        // becomes C:\A.
+                        // For an unquoted path, anything after ".exe" is taken to be arguments,
+                        // so C:\A B\x.exe --flag becomes C:\A B\x.exe.
                         imagePath = imagePath.Trim('"');
-                        var exeIndex = imagePath.IndexOf(' ');
+                        var exeIndex = imagePath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                         if (exeIndex > 0)
                         {
-                            imagePath = imagePath.Substring(0, exeIndex);
+                            imagePath = imagePath.Substring(0, exeIndex + ".exe".Length);
                         }
                     }
                     
