@@ -41,6 +41,7 @@ public static class TokenCacheConfiguration
 
             var dirInfo = new DirectoryInfo(CacheDirectory);
             var security = dirInfo.GetAccessControl();
+            var currentUser = WindowsIdentity.GetCurrent().User!;
 
             // Grant LocalSystem full control to the cache directory
             security.AddAccessRule(new FileSystemAccessRule(
@@ -52,7 +53,7 @@ public static class TokenCacheConfiguration
 
             // Also grant the current user read/write access
             security.AddAccessRule(new FileSystemAccessRule(
-                WindowsIdentity.GetCurrent().User!,
+                currentUser,
                 FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
@@ -80,7 +81,7 @@ public static class TokenCacheConfiguration
                     AccessControlType.Allow));
 
                 fileSecurity.AddAccessRule(new FileSystemAccessRule(
-                    WindowsIdentity.GetCurrent().User!,
+                    currentUser,
                     FileSystemRights.Modify,
                     AccessControlType.Allow));
 
