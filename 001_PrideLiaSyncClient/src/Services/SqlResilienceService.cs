@@ -13,8 +13,8 @@ public class SqlResilienceService
     private readonly ILogger<SqlResilienceService> _logger;
     private readonly ResiliencePipeline _pipeline;
     /// <summary>
-    /// Result-returning calls go through this separate object-typed pipeline, and
-    /// ExecuteAsync&lt;T&gt; casts the result back to T.
+    /// Result-returning calls go through this separate object-typed pipeline, which hands
+    /// ExecuteAsync&lt;T&gt; its result as T.
     /// </summary>
     private readonly ResiliencePipeline<object> _pipelineWithResult;
 
@@ -209,14 +209,10 @@ public class SqlResilienceService
     /// <returns>A task representing the asynchronous operation with a result of type T</returns>
     public async Task<T> ExecuteAsync<T>(Func<CancellationToken, Task<T>> operation, CancellationToken ct = default)
     {
-        var result = await _pipelineWithResult.ExecuteAsync(async token =>
+        return await _pipelineWithResult.ExecuteAsync(async token =>
         {
             return await operation(token);
         }, ct);
-
-        // The pipeline carries the value as object, so a value-type result is boxed inside it and
-        // unboxed here.
-        return (T)result!;
     }
 
     /// <summary>
