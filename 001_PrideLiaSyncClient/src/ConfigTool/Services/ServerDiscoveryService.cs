@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-using PrideLia.Sync.Client.ConfigTool.Models;
-
 namespace PrideLia.Sync.Client.ConfigTool.Services;
 
 /// <summary>
