@@ -247,9 +247,9 @@ public class ServiceManagerService
     {
         try
         {
-            // Reading under HKLM needs no elevation; the key name must match ServiceName.
+            // Reading under HKLM needs no elevation.
             using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Services\DataSyncClient");
+                $@"SYSTEM\CurrentControlSet\Services\{ServiceName}");
 
             if (key != null)
             {
